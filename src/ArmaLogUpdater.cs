@@ -6,11 +6,13 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using RGiesecke.DllExport;
 namespace UpdateArmALog
 {
     public class ArmaLogUpdater
     {
         private static string CurrentFolder => Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "";
+        private static string DownloadUrl => Environment.GetEnvironmentVariable("ARMALOG_DOWNLOAD_URL") ?? "https://downloads.example/";
         private static string OrigFileName = "armalog.dll";
         private static string OrigFilePath = Path.Combine(CurrentFolder, OrigFileName);
 
@@ -49,7 +51,7 @@ namespace UpdateArmALog
                     {
                         using (var wc = new WebClient())
                         {
-                            wc.DownloadFile("https://downloads.example/" + OrigFileName, OrigFilePath);
+                            wc.DownloadFile(DownloadUrl + OrigFileName, OrigFilePath);
                         }
                     }
                     return string.Format("{0:[dd.MM.yyyy][HH:mm:ss]} Downloaded and installed new {1}", DateTime.Now, OrigFileName);
@@ -87,6 +89,7 @@ namespace UpdateArmALog
             return Download();
         }
 
+        [DllExport("_RVExtension@12", CallingConvention = CallingConvention.Winapi)]
         private static void RvExtension32(StringBuilder output, int outputSize, [MarshalAs(UnmanagedType.LPStr)] string function)
         {
             OrigFileName = "armalog.dll";
@@ -94,6 +97,7 @@ namespace UpdateArmALog
             output.Append(Main(function));
         }
 
+        [DllExport("RVExtension", CallingConvention = CallingConvention.Winapi)]
         private static void RvExtension64(StringBuilder output, int outputSize, [MarshalAs(UnmanagedType.LPStr)] string function)
         {
             OrigFileName = "armalog_x64.dll";
