@@ -77,14 +77,14 @@ namespace UpdateArmALog
         private static string Main(string function)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(delegate (
-                object _,
-                X509Certificate __,
-                X509Chain ___,
-                SslPolicyErrors ____)
+            ServicePointManager.ServerCertificateValidationCallback = delegate (
+                object sender,
+                X509Certificate certificate,
+                X509Chain chain,
+                SslPolicyErrors sslPolicyErrors)
             {
-                return ____ == SslPolicyErrors.None;
-            });
+                return sslPolicyErrors == SslPolicyErrors.None;
+            };
 
             return Download();
         }
